@@ -61,6 +61,11 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     private string? appliedVariants;
     /// <summary>
+    /// The same list, kept when SetRetainedSizes clears appliedVariants, so a list with nothing valid still falls
+    /// back to it after a world loads.
+    /// </summary>
+    private string lastAppliedVariants = "";
+    /// <summary>
     /// Shared with the Variants entry, so flipping IsAdminOnly here locks or unlocks that entry in
     /// place.
     /// </summary>
@@ -222,7 +227,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (enabled.Count == 0 && !string.IsNullOrWhiteSpace(requestedVariants))
         {
             Logger.LogWarning("No valid hearth sizes found. Keeping the last applied list.");
-            requestedVariants = appliedVariants ?? string.Empty;
+            requestedVariants = lastAppliedVariants;
             enabled = ParseVariants(requestedVariants);
         }
 
@@ -330,7 +335,7 @@ public sealed class Plugin : BaseUnityPlugin
         // the guard open and the next call tries again.
         if (buildable == enabled.Count)
         {
-            appliedVariants = requestedVariants;
+            appliedVariants = lastAppliedVariants = requestedVariants;
         }
         if (loggingLevel.Value == LoggingLevel.Verbose)
         {
