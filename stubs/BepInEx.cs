@@ -18,15 +18,16 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string dependencyGuid, BepInDependency.DependencyFlags flags) : Attribute
+    public sealed class BepInDependency : Attribute
     {
+        public BepInDependency(string dependencyGuid, DependencyFlags flags)
+        {
+        }
+
         public enum DependencyFlags
         {
             HardDependency = 1
         }
-
-        public string DependencyGUID { get; } = dependencyGuid;
-        public DependencyFlags Flags { get; } = flags;
     }
 
     public static class Paths
@@ -57,7 +58,7 @@ namespace BepInEx
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, $"{Info.GUID}.cfg"), true);
         }
 
-        public BepInPlugin Info { get; }
+        internal BepInPlugin Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -80,11 +81,16 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase;
 
-    public sealed class ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags)
+    public sealed class ConfigDescription
     {
-        public string Description { get; } = description;
-        public AcceptableValueBase AcceptableValues { get; } = acceptableValues;
-        public object[] Tags { get; } = tags;
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags)
+        {
+            Description = description;
+            Tags = tags;
+        }
+
+        public string Description { get; }
+        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase(ConfigFile configFile, string section, string key, ConfigDescription description)

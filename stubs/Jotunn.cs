@@ -29,10 +29,11 @@ namespace Jotunn.Utils
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute
+    public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; } = enforceModOnClients;
-        public VersionStrictness EnforceSameVersion { get; } = enforceSameVersion;
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+        }
     }
 }
 
@@ -42,16 +43,17 @@ namespace Jotunn.Configs
     {
         public bool IsAdminOnly;
         public bool IsAdvanced;
-        public bool Browsable = true;
+        public bool Browsable;
     }
 }
 
 namespace Jotunn.Entities
 {
-    public sealed class CustomPrefab(GameObject prefab, bool fixReference)
+    public sealed class CustomPrefab
     {
-        public GameObject Prefab { get; } = prefab;
-        public bool FixReference { get; } = fixReference;
+        public CustomPrefab(GameObject prefab, bool fixReference) => Prefab = prefab;
+
+        public GameObject Prefab { get; }
     }
 
     public sealed class CustomPiece

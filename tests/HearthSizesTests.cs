@@ -236,8 +236,10 @@ public sealed class HearthSizesTests : IDisposable
         log.GetStringBuilder().Clear();
 
         Game.Save();
+        Configure(server, "[Hearths]\nVariants = 3x3:9");
         Game.MainMenu();
         Assert.True(Game.StartServer(server));
+        Assert.False(Harmony.HasAnyPatches("Valravex.HearthSizes"));
         Assert.Equal([$"{"piece_hearth_4x4".GetStableHashCode()}"], File.ReadAllLines(Path.Combine(server, "world.txt")));
         Assert.Equal("", log.ToString());
     }
