@@ -267,6 +267,8 @@ public sealed class HearthSizesTests : IDisposable
         Game.StartServer(server);
         Assert.Contains("No valid hearth sizes found. Keeping the last applied list.", log.ToString());
         Assert.Equal("piece_hearth_4x4=20, piece_hearth_4x2=10, piece_hearth_2x2=5", Hearths());
+        Game.Save();
+        Assert.Contains("World\tActiveVariants\t4x4:20, 4x2:10, 2x2:5\n", Synced());
 
         Configure(server, "[Hearths]\nVariants = ");
         Game.MainMenu();
