@@ -464,9 +464,9 @@ public sealed class Plugin : BaseUnityPlugin
         prefab.transform.localScale = new Vector3(scale.x * widthScale, scale.y, scale.z * depthScale);
         // The geometric mean of the two factors tracks area: for 2x2 it is sqrt(1/3), about 0.577,
         // and for 4x4 about 1.155.
-        float cellularScale = Mathf.Sqrt(widthScale * depthScale);
-        ScaleVisualEffects(prefab, cellularScale);
-        ScaleFuelAddedEffects(prefab, widthScale, depthScale, cellularScale);
+        float areaScale = Mathf.Sqrt(widthScale * depthScale);
+        ScaleVisualEffects(prefab, areaScale);
+        ScaleFuelAddedEffects(prefab, widthScale, depthScale, areaScale);
 
         // Only successfully added pieces are stored, which RegisterVariants relies on when
         // counting buildable sizes.
