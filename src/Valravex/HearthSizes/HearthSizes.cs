@@ -286,7 +286,7 @@ public sealed class Plugin : BaseUnityPlugin
             }
         }
 
-        List<CustomPiece> visiblePieces = [];
+        List<CustomPiece> newPieces = [];
         // Listed sizes go in first, so their costs win over retained ones; a retained size missing
         // from the list is still created, only disabled.
         Dictionary<(int Width, int Depth), int> requiredSizes = new(enabled);
@@ -305,7 +305,7 @@ public sealed class Plugin : BaseUnityPlugin
                 if (registeredPieces.TryGetValue(entry.Key, out CustomPiece? piece))
                 {
                     piece.Piece.m_enabled = enabled.ContainsKey(entry.Key);
-                    visiblePieces.Add(piece);
+                    newPieces.Add(piece);
                 }
             }
         }
@@ -320,7 +320,7 @@ public sealed class Plugin : BaseUnityPlugin
                 PrefabManager.Instance.RegisterToZNetScene(effect);
             }
 
-            foreach (CustomPiece piece in visiblePieces)
+            foreach (CustomPiece piece in newPieces)
             {
                 PrefabManager.Instance.RegisterToZNetScene(piece.PiecePrefab);
                 if (hammerPieces)
