@@ -29,7 +29,7 @@ namespace Valravex.HearthSizes;
 /// </summary>
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
-[NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
+[NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
 public sealed class Plugin : BaseUnityPlugin
 {
     private enum LoggingLevel
@@ -585,7 +585,7 @@ public sealed class Plugin : BaseUnityPlugin
 /// that the constructor sets.
 /// </summary>
 [HarmonyPatch]
-internal sealed class WorldHearthMemory : System.IDisposable
+internal sealed class WorldHearthMemory : IDisposable
 {
     private static WorldHearthMemory? instance;
     /// <summary>
