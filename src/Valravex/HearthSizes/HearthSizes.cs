@@ -61,8 +61,8 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     private string? appliedVariants;
     /// <summary>
-    /// The same list, kept when SetRetainedSizes clears appliedVariants, so a list with nothing valid still falls
-    /// back to it after a world loads.
+    /// The same list, kept when SetRetainedSizes clears appliedVariants, so a list with nothing
+    /// valid still falls back to it after a world loads.
     /// </summary>
     private string lastAppliedVariants = "";
     /// <summary>
