@@ -1,6 +1,6 @@
-// Drives the plug-in as the game does, through the steps of the game stand-in that the example uses: one test a job
-// of JOBS.md, then the rules and error paths that the jobs rest on. The stand-ins' state is static, so tests run
-// one after another, each in a fresh game.
+// Drives the plug-in as the game does, through the steps of the game stand-in that the example uses: one test for
+// each thing the plug-in does, then the rules and error paths that those rest on. The stand-ins' state is static,
+// so tests run one after another, each in a fresh game.
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Configs;
